@@ -1,0 +1,162 @@
+using System;
+using System.Collections.Generic;
+using System.Runtime.InteropServices;
+
+namespace NvGpuInterface
+{
+    public partial class Exports : IDisposable
+    {
+        private static List<IntPtr> listGpu;
+        private void pb()
+        {
+            Module1.CoUninitialize();
+        }
+
+        [return: MarshalAs(UnmanagedType.U1)]
+        public static bool Initialize()
+        {
+            if (!initDone)
+            {
+                int nvStatus = (int)Module1.NvAPI_Initialize();
+
+                if (nvStatus == 0)
+                {
+                    listGpu = EnumeratePhysicalGpuHandles();
+                    initDone = true;
+                }
+            }
+            return initDone;
+        }
+
+        public static uint GetGpuUtilizationVariation(IntPtr gpuHandle)
+        {
+            uint utilization;
+            uint intensity;
+            utilization = GetGpuUtilization(gpuHandle);
+            if (utilization != 0)
+                intensity = utilization * 20;
+            else
+                intensity = 0;
+            return intensity;
+        }
+
+        public static uint GetGpuTemperatureVariation(IntPtr gpuHandle)
+        {
+            uint temperature = 0;
+            float tempPercent;
+            uint currentThresholdValue = 0;
+            int thresholdType = 0;
+            if (GetGpuTemperature(gpuHandle, ref temperature, ref thresholdType, ref currentThresholdValue))
+            {
+                if (currentThresholdValue != 0)
+                {
+                    tempPercent = ((float)temperature / (float)currentThresholdValue) * 100;
+                    if (tempPercent != 0)
+                        temperature = (uint)(tempPercent * 20);
+                }
+            }
+            return temperature;
+        }
+
+        public static uint GetGpuClockVariation(IntPtr gpuHandle)
+        {
+            float clockPercent;
+            uint intensity = 0;
+            uint clockvalue = 0, minClock = 0, currentClock = 0;
+            if (GetGpuClock(gpuHandle, ref clockvalue, ref minClock, ref currentClock))
+            {
+                if (minClock != 0)
+                {
+                    clockPercent = ((float)currentClock / (float)minClock) * 100;
+                    if (clockPercent != 0)
+                        intensity = (uint)(clockPercent * 20);
+                }
+            }
+            return intensity;
+        }
+
+        public static int GetIlluminationLevel(IntPtr gpuHandle, _NV_GPU_ILLUMINATION_ATTRIB attrib)
+        {
+            int illuminationLevel = -1;
+
+            if (attrib == _NV_GPU_ILLUMINATION_ATTRIB.NV_GPU_ILLUMINATION_ATTRIB_0)
+            {
+                illuminationLevel = GetGpuIlluminationLevel(gpuHandle);
+            }
+            else if (attrib == _NV_GPU_ILLUMINATION_ATTRIB.NV_GPU_ILLUMINATION_ATTRIB_1)
+            {
+                illuminationLevel = GetSliIlluminationLevel(gpuHandle);
+            }
+
+            return illuminationLevel;
+        }
+
+        [return: MarshalAs(UnmanagedType.U1)]
+        public static bool SetIlluminationLevel(IntPtr gpuHandle, uint brightnessLevel, _NV_GPU_ILLUMINATION_ATTRIB attrib)
+        {
+            bool status = false;
+
+            if (attrib == _NV_GPU_ILLUMINATION_ATTRIB.NV_GPU_ILLUMINATION_ATTRIB_0)
+            {
+                status = SetGpuIlluminationLevel(gpuHandle, brightnessLevel);
+            }
+            else if (attrib == _NV_GPU_ILLUMINATION_ATTRIB.NV_GPU_ILLUMINATION_ATTRIB_1)
+            {
+                status = SetSliIlluminationLevel(gpuHandle, brightnessLevel);
+            }
+
+            return status;
+        }
+
+        public static int CheckSliIlluminationApi(IntPtr gpuHandle)
+        {
+            bool status = true;
+            int brightnessLevel = 0x37;
+            if (GetSliIlluminationLevel(gpuHandle) == 0x37)
+                brightnessLevel = 0x63;
+
+            if ((SetSliIlluminationLevel(gpuHandle, (uint)brightnessLevel) == status) && (GetSliIlluminationLevel(gpuHandle) == brightnessLevel))
+                return 0;
+            else
+                return -1;
+        }
+
+        public static int QueryIlluminationSupport(IntPtr gpuHandle, _NV_GPU_ILLUMINATION_ATTRIB attrib)
+        {
+            bool status = false;
+
+            status = QuerySliIlluminationSupport(gpuHandle);
+
+            return status ? 1 : 0;
+        }
+
+        public static List<IntPtr> GetPhysicalGpuHandles()
+        {
+            return listGpu;
+        }
+
+        public static string GetVisualizerVersion()
+        {
+            string strversion = ".",strResult;
+            strResult = 1 + strversion + 0 + strversion + 2;
+            return strResult;
+        }
+
+        private static bool initDone = false;
+        private static readonly List<uint> gpuIds = new List<uint>();
+
+        protected virtual void Dispose([MarshalAs(UnmanagedType.U1)] bool disposing)
+        {
+            if (disposing)
+            {
+                Module1.CoUninitialize();
+            }
+        }
+
+        public void Dispose()
+        {
+            Dispose(true);
+            GC.SuppressFinalize(this);
+        }
+    }
+}
