@@ -158,5 +158,57 @@ namespace NvGpuInterface
             Dispose(true);
             GC.SuppressFinalize(this);
         }
+
+        private static List<IntPtr> EnumeratePhysicalGpuHandles()
+        {
+            IntPtr[] handles = new IntPtr[64];
+            uint count = 0;
+            Module1.NvAPI_EnumPhysicalGPUs(handles, ref count);
+            return new List<IntPtr>(handles).GetRange(0, (int)count);
+        }
+
+        private static uint GetGpuUtilization(IntPtr gpuHandle)
+        {
+            uint utilization = 0;
+            return Module1.NvAPI_GPU_GetUtilization(gpuHandle, ref utilization) == 0 ? utilization : 0;
+        }
+
+        private static bool GetGpuTemperature(IntPtr gpuHandle, ref uint temperature, ref int thresholdType, ref uint currentThresholdValue)
+        {
+            return Module1.NvAPI_GPU_GetThermalSettings(gpuHandle, ref temperature, ref thresholdType, ref currentThresholdValue) == 0;
+        }
+
+        private static bool GetGpuClock(IntPtr gpuHandle, ref uint clockvalue, ref uint minClock, ref uint currentClock)
+        {
+            return Module1.NvAPI_GPU_GetClock(gpuHandle, ref clockvalue, ref minClock, ref currentClock) == 0;
+        }
+
+        private static int GetGpuIlluminationLevel(IntPtr gpuHandle)
+        {
+            uint level = 0;
+            return Module1.NvAPI_GPU_GetIllumination(gpuHandle, _NV_GPU_ILLUMINATION_ATTRIB.NV_GPU_ILLUMINATION_ATTRIB_0, ref level) == 0 ? (int)level : -1;
+        }
+
+        private static int GetSliIlluminationLevel(IntPtr gpuHandle)
+        {
+            uint level = 0;
+            return Module1.NvAPI_GPU_GetIllumination(gpuHandle, _NV_GPU_ILLUMINATION_ATTRIB.NV_GPU_ILLUMINATION_ATTRIB_1, ref level) == 0 ? (int)level : -1;
+        }
+
+        private static bool SetGpuIlluminationLevel(IntPtr gpuHandle, uint brightnessLevel)
+        {
+            return Module1.NvAPI_GPU_SetIllumination(gpuHandle, _NV_GPU_ILLUMINATION_ATTRIB.NV_GPU_ILLUMINATION_ATTRIB_0, brightnessLevel) == 0;
+        }
+
+        private static bool SetSliIlluminationLevel(IntPtr gpuHandle, uint brightnessLevel)
+        {
+            return Module1.NvAPI_GPU_SetIllumination(gpuHandle, _NV_GPU_ILLUMINATION_ATTRIB.NV_GPU_ILLUMINATION_ATTRIB_1, brightnessLevel) == 0;
+        }
+
+        private static bool QuerySliIlluminationSupport(IntPtr gpuHandle)
+        {
+            uint supported = 0;
+            return Module1.NvAPI_GPU_QueryIlluminationSupport(gpuHandle, _NV_GPU_ILLUMINATION_ATTRIB.NV_GPU_ILLUMINATION_ATTRIB_1, ref supported) == 0 && supported != 0;
+        }
     }
 }
