@@ -125,7 +125,7 @@ namespace NvGpuInterface
         {
             bool status = false;
 
-            status = QuerySliIlluminationSupport(gpuHandle);
+            status = QuerySliIlluminationSupport(gpuHandle, attrib);
 
             return status ? 1 : 0;
         }
@@ -205,10 +205,10 @@ namespace NvGpuInterface
             return Module1.NvAPI_GPU_SetIllumination(gpuHandle, _NV_GPU_ILLUMINATION_ATTRIB.NV_GPU_ILLUMINATION_ATTRIB_1, brightnessLevel) == 0;
         }
 
-        private static bool QuerySliIlluminationSupport(IntPtr gpuHandle)
+        private static bool QuerySliIlluminationSupport(IntPtr gpuHandle, _NV_GPU_ILLUMINATION_ATTRIB attrib)
         {
             uint supported = 0;
-            return Module1.NvAPI_GPU_QueryIlluminationSupport(gpuHandle, _NV_GPU_ILLUMINATION_ATTRIB.NV_GPU_ILLUMINATION_ATTRIB_1, ref supported) == 0 && supported != 0;
+            return Module1.NvAPI_GPU_QueryIlluminationSupport(gpuHandle, attrib, ref supported) == 0 && supported != 0;
         }
     }
 }

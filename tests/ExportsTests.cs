@@ -15,7 +15,7 @@ public class ExportsTests
     static ExportsTests()
     {
         Module1.Gpus.Add(new SimulatedGpu { Utilization = 40, Temperature = 60, Threshold = 80, MinClock = 1000, CurrentClock = 1500, Illumination = { [Logo] = 10, [Sli] = 10 } });
-        Module1.Gpus.Add(new SimulatedGpu { Temperature = 60, CurrentClock = 1500 });
+        Module1.Gpus.Add(new SimulatedGpu { Temperature = 60, CurrentClock = 1500, Illumination = { [Logo] = 0 } });
         withTwo = Initialize();
         lit = GetPhysicalGpuHandles()[0];
         dark = GetPhysicalGpuHandles()[1];
@@ -47,7 +47,7 @@ public class ExportsTests
         Assert.True(SetIlluminationLevel(lit, 30, Sli));
         Assert.Equal(70, GetIlluminationLevel(lit, Logo));
         Assert.Equal(30, GetIlluminationLevel(lit, Sli));
-        Assert.False(SetIlluminationLevel(dark, 70, Logo));
+        Assert.False(SetIlluminationLevel(dark, 170, Logo));
         Assert.Equal(-1, GetIlluminationLevel(dark, Sli));
     }
 
@@ -58,6 +58,7 @@ public class ExportsTests
         Assert.Equal(-1, CheckSliIlluminationApi(dark));
         Assert.Equal(1, QueryIlluminationSupport(lit, Sli));
         Assert.Equal(0, QueryIlluminationSupport(dark, Sli));
+        Assert.Equal(1, QueryIlluminationSupport(dark, Logo));
     }
 
     [Fact]
