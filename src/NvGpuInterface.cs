@@ -7,7 +7,7 @@ namespace NvGpuInterface
     public partial class Exports : IDisposable
     {
         private static List<IntPtr> listGpu;
-        private void pb()
+        private void UninitializeCom()
         {
             Module1.CoUninitialize();
         }
@@ -62,8 +62,8 @@ namespace NvGpuInterface
         {
             float clockPercent;
             uint intensity = 0;
-            uint clockvalue = 0, minClock = 0, currentClock = 0;
-            if (GetGpuClock(gpuHandle, ref clockvalue, ref minClock, ref currentClock))
+            uint clockValue = 0, minClock = 0, currentClock = 0;
+            if (GetGpuClock(gpuHandle, ref clockValue, ref minClock, ref currentClock))
             {
                 if (minClock != 0)
                 {
@@ -125,7 +125,7 @@ namespace NvGpuInterface
         {
             bool status = false;
 
-            status = QuerySliIlluminationSupport(gpuHandle, attrib);
+            status = IsIlluminationSupported(gpuHandle, attrib);
 
             return status ? 1 : 0;
         }
@@ -178,9 +178,9 @@ namespace NvGpuInterface
             return Module1.NvAPI_GPU_GetThermalSettings(gpuHandle, ref temperature, ref thresholdType, ref currentThresholdValue) == 0;
         }
 
-        private static bool GetGpuClock(IntPtr gpuHandle, ref uint clockvalue, ref uint minClock, ref uint currentClock)
+        private static bool GetGpuClock(IntPtr gpuHandle, ref uint clockValue, ref uint minClock, ref uint currentClock)
         {
-            return Module1.NvAPI_GPU_GetClock(gpuHandle, ref clockvalue, ref minClock, ref currentClock) == 0;
+            return Module1.NvAPI_GPU_GetClock(gpuHandle, ref clockValue, ref minClock, ref currentClock) == 0;
         }
 
         private static int GetGpuIlluminationLevel(IntPtr gpuHandle)
@@ -205,7 +205,7 @@ namespace NvGpuInterface
             return Module1.NvAPI_GPU_SetIllumination(gpuHandle, _NV_GPU_ILLUMINATION_ATTRIB.NV_GPU_ILLUMINATION_ATTRIB_1, brightnessLevel) == 0;
         }
 
-        private static bool QuerySliIlluminationSupport(IntPtr gpuHandle, _NV_GPU_ILLUMINATION_ATTRIB attrib)
+        private static bool IsIlluminationSupported(IntPtr gpuHandle, _NV_GPU_ILLUMINATION_ATTRIB attrib)
         {
             uint supported = 0;
             return Module1.NvAPI_GPU_QueryIlluminationSupport(gpuHandle, attrib, ref supported) == 0 && supported != 0;
