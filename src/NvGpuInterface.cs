@@ -17,7 +17,7 @@ namespace NvGpuInterface
         {
             if (!initDone)
             {
-                int nvStatus = (int)Module1.NvAPI_Initialize();
+                int nvStatus = Module1.NvAPI_Initialize();
 
                 if (nvStatus == 0)
                 {
@@ -50,7 +50,7 @@ namespace NvGpuInterface
             {
                 if (currentThresholdValue != 0)
                 {
-                    tempPercent = ((float)temperature / (float)currentThresholdValue) * 100;
+                    tempPercent = ((float)temperature / currentThresholdValue) * 100;
                     if (tempPercent != 0)
                         temperature = (uint)(tempPercent * 20);
                 }
@@ -67,7 +67,7 @@ namespace NvGpuInterface
             {
                 if (minClock != 0)
                 {
-                    clockPercent = ((float)currentClock / (float)minClock) * 100;
+                    clockPercent = ((float)currentClock / minClock) * 100;
                     if (clockPercent != 0)
                         intensity = (uint)(clockPercent * 20);
                 }
@@ -110,12 +110,11 @@ namespace NvGpuInterface
 
         public static int CheckSliIlluminationApi(IntPtr gpuHandle)
         {
-            bool status = true;
             int brightnessLevel = 0x37;
             if (GetSliIlluminationLevel(gpuHandle) == 0x37)
                 brightnessLevel = 0x63;
 
-            if ((SetSliIlluminationLevel(gpuHandle, (uint)brightnessLevel) == status) && (GetSliIlluminationLevel(gpuHandle) == brightnessLevel))
+            if (SetSliIlluminationLevel(gpuHandle, (uint)brightnessLevel) && (GetSliIlluminationLevel(gpuHandle) == brightnessLevel))
                 return 0;
             else
                 return -1;
@@ -123,11 +122,7 @@ namespace NvGpuInterface
 
         public static int QueryIlluminationSupport(IntPtr gpuHandle, _NV_GPU_ILLUMINATION_ATTRIB attrib)
         {
-            bool status = false;
-
-            status = IsIlluminationSupported(gpuHandle, attrib);
-
-            return status ? 1 : 0;
+            return IsIlluminationSupported(gpuHandle, attrib) ? 1 : 0;
         }
 
         public static List<IntPtr> GetPhysicalGpuHandles()
